@@ -3,35 +3,6 @@ using System.Collections.Generic;
 
 namespace SimpleRoadMap
 {
-    /// <summary>
-    /// World-plane position; every projection uses y = 0.
-    /// </summary>
-    [Serializable]
-    public class RoadPoint
-    {
-        public float x;
-        public float z;
-        public RoadPoint(float x, float z) { this.x = x; this.z = z; }
-    }
-
-    [Serializable]
-    public class RoadLine
-    {
-        public string id;
-        public int kind; // 0 pavement, 1 dirt path
-        public List<RoadPoint> points = new List<RoadPoint>();
-    }
-
-    [Serializable]
-    public class RoadErase
-    {
-        public string id;
-        public string stroke;
-        public string line;
-        public double from;
-        public double to;
-    }
-
     [Serializable]
     public class RoadPaint
     {
@@ -41,17 +12,6 @@ namespace SimpleRoadMap
         public double to;
         public long time;
         public int kind; // 0 pavement, 1 dirt path
-    }
-
-    [Serializable]
-    public class RoadData
-    {
-        public long world;
-        public int version = 3;
-        public List<RoadLine> lines = new List<RoadLine>();
-        public List<RoadErase> erasures = new List<RoadErase>();
-        public List<string> restored = new List<string>();
-        public List<RoadPaint> paints = new List<RoadPaint>();
     }
 
     /// <summary>
@@ -170,14 +130,8 @@ namespace SimpleRoadMap
         public bool point;
     }
 
-    public static class RoadModel
+    public static partial class RoadModel
     {
-        public static double Distance(RoadPoint a, RoadPoint b)
-        {
-            double dx = a.x - b.x, dz = a.z - b.z;
-            return Math.Sqrt(dx * dx + dz * dz);
-        }
-
         /// <summary>
         /// Starts a new line when there is no active line, the kind changes, or the gap exceeds
         /// maxGap. Returns the line now active.

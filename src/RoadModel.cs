@@ -14,11 +14,12 @@ namespace SimpleRoadMap
         /// <summary>
         /// Stored format version; RoadStore reads it back.
         /// </summary>
-        [DataMember(Name = "version")] public int version = 2;
+        [DataMember(Name = "version")] public int version = 3;
         [DataMember(Name = "world")] public long world;
         [DataMember(Name = "lines")] public List<RoadLine> lines = new List<RoadLine>();
         [DataMember(Name = "erasures", EmitDefaultValue = false)] public List<RoadErase> erasures = new List<RoadErase>();
         [DataMember(Name = "restored", EmitDefaultValue = false)] public List<string> restored = new List<string>();
+        [DataMember(Name = "paints", EmitDefaultValue = false)] public List<RoadPaint> paints = new List<RoadPaint>();
         /// <summary>
         /// True only when some erase or undo has been recorded.
         /// </summary>
@@ -38,6 +39,9 @@ namespace SimpleRoadMap
         [DataMember(Name = "from")] public double from;
         [DataMember(Name = "to")] public double to;
     }
+    /// <summary>
+    /// World-plane position; every projection uses y = 0.
+    /// </summary>
     [DataContract] public class RoadPoint
     {
         [DataMember(Name = "x")] public float x;
@@ -45,66 +49,7 @@ namespace SimpleRoadMap
         public RoadPoint() {}
         public RoadPoint(float x, float z) { this.x = x; this.z = z; }
     }
-    /// <summary>
-    /// Remembers the last placement so consecutive road pieces join into one line.
-    /// </summary>
-    public class RoadRecorder
-    {
-        private RoadPoint lastPoint;
-        private int lastKind = -1;
-        private double lastChainDistance;
-        public void Reset() { lastPoint = null; lastKind = -1; lastChainDistance = 0d; }
-        public bool Record(RoadData data, RoadPoint position, int kind, double connection, double proximity, RoadNetwork network = null)
-        {
-            // Repeated placements close to the last one are ignored; with a 6 m connection,
-            // anything within 3 m of the last point of the same kind adds nothing.
-            if (lastPoint != null && lastKind == kind && RoadModel.Distance(lastPoint, position) <= connection / 2d) return false;
-            int storedKind = kind;
-            // The network can report a different kind at this spot, for example a dirt piece laid
-            // on a paved route; that kind is the one stored.
-            if (network != null) network.Resolve(null, 0d, position, 0d, 0d, out storedKind);
-            if (kind == storedKind)
-            {
-                // Joining an existing route is tried only when the stored kind is the placed kind.
-                RoadPlacement.Hit hit = RoadPlacement.Nearest(data, position, kind, proximity, true);
-                if (hit != null && RoadPlacement.Merge(hit, position, lastPoint, lastChainDistance))
-                {
-                    lastPoint = position;
-                    lastKind = kind;
-                    lastChainDistance = hit.Distance;
-                    return true;
-                }
-            }
-
-            // A cleared segment can be rebuilt without changing the piece kind.
-            // Keep the chain going through already-visible ground so it does not
-            // restart with an unnecessary new start tile and direction line.
-            if (lastPoint != null && lastKind == kind)
-            {
-                double physicalDistance = RoadModel.Distance(lastPoint, position);
-                // A short two-point line bridges an erased gap only when the step is within both
-                // the connection and merge distances and stays on the same connected island.
-                if (physicalDistance <= connection && physicalDistance <= proximity &&
-                    network != null && network.SameIsland(lastPoint, lastKind, position, storedKind))
-                {
-                    data.lines.Add(new RoadLine { id = Guid.NewGuid().ToString("N"), kind = storedKind,
-                        points = { new RoadPoint(lastPoint.x, lastPoint.z), new RoadPoint(position.x, position.z) } });
-                    lastPoint = position;
-                    lastKind = kind;
-                    lastChainDistance += physicalDistance;
-                    return true;
-                }
-            }
-
-            // Otherwise a new single-point line starts, and the chain distance restarts from zero.
-            data.lines.Add(new RoadLine { id = Guid.NewGuid().ToString("N"), kind = storedKind, points = { new RoadPoint(position.x, position.z) } });
-            lastPoint = position;
-            lastKind = kind;
-            lastChainDistance = 0d;
-            return true;
-        }
-    }
-    public static class RoadModel
+    public static partial class RoadModel
     {
         public const int Dirt = 0, Paved = 1;
         public static double Distance(RoadPoint a, RoadPoint b)

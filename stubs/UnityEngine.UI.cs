@@ -134,6 +134,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
+        /// <summary>Marks the event as handled.</summary>
         public bool used { get; private set; }
         public void Use() { used = true; }
     }

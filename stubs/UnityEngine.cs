@@ -334,14 +334,12 @@ namespace UnityEngine
         public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2; }
         public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0f); }
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
-        public override string ToString() { return "(" + x + ", " + y + ")"; }
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static float Distance(Vector3 a, Vector3 b)
         {
             float dx = a.x - b.x, dy = a.y - b.y, dz = a.z - b.z;
@@ -351,7 +349,7 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x, y, z, w;
+        public float w;
         public static Quaternion identity => new Quaternion { w = 1f };
     }
 
@@ -421,7 +419,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public class Canvas : Behaviour
     {
@@ -430,7 +428,7 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
     }
 
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { MiddleLeft }
 
     public class Sprite : Object { }
 

@@ -135,14 +135,13 @@ namespace SimpleRoadMap
             {
                 if (!lines.ContainsKey(line.id)) lines.Add(line.id, line);
             }
-            foreach (RoadLine line in incoming.lines)
+            RoadData prepared = new RoadData();
+            foreach (RoadLine line in incoming.lines) prepared.lines.Add(Clone(line));
+            // Incoming ids are filled together, so identical legacy lines get "-2" and so on. A
+            // legacy line equal to one in target hashes to the same id and is merged into it.
+            EnsureIds(prepared);
+            foreach (RoadLine copy in prepared.lines)
             {
-                RoadLine copy = Clone(line);
-                RoadData prepared = new RoadData();
-                prepared.lines.Add(copy);
-                // Each incoming line gets its id alone. A legacy line equal to one in target
-                // hashes to the same base id and is merged into it.
-                EnsureIds(prepared);
                 RoadLine existing;
                 if (!lines.TryGetValue(copy.id, out existing))
                 {

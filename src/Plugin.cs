@@ -320,7 +320,7 @@ namespace SimpleRoadMap
     /// <summary>
     /// In this method's arguments, __0 is the placed Piece and __1 its position.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(Player), "PlacePiece", new Type[] { typeof(Piece), typeof(Vector3), typeof(Quaternion), typeof(bool), typeof(bool) })]
+    [HarmonyPatch(typeof(Player), "PlacePiece", new Type[] { typeof(Piece), typeof(Vector3), typeof(Quaternion), typeof(bool), typeof(bool) })]
     internal static class RoadPlacementPatch
     {
         private static void Postfix(Player __instance, Piece __0, Vector3 __1)
@@ -333,7 +333,7 @@ namespace SimpleRoadMap
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(ZNet), "Shutdown")]
+    [HarmonyPatch(typeof(ZNet), "Shutdown")]
     internal static class RoadShutdownPatch
     {
         /// <summary>

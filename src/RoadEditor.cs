@@ -456,7 +456,7 @@ namespace SimpleRoadMap
             // makes 162 vertices and 160 triangles.
             for (int i = 0; i <= 80; i++)
             {
-                float angle = (float)i * Mathf.PI * 2f / 80f;
+                float angle = i * Mathf.PI * 2f / 80f;
                 Vector2 in_ = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
                 mesh.AddVert(Center + in_ * (Radius - Thickness * 0.5f), color, Vector2.zero);
                 mesh.AddVert(Center + in_ * (Radius + Thickness * 0.5f), color, Vector2.zero);

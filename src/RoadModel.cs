@@ -67,7 +67,7 @@ namespace SimpleRoadMap
         /// <summary>
         /// Invariant formatting keeps the hash the same across system cultures.
         /// </summary>
-        private static string Stable(RoadPoint p) { return ((float)p.x).ToString(CultureInfo.InvariantCulture) + "," + ((float)p.z).ToString(CultureInfo.InvariantCulture); }
+        private static string Stable(RoadPoint p) { return p.x.ToString(CultureInfo.InvariantCulture) + "," + p.z.ToString(CultureInfo.InvariantCulture); }
         public static string Hash(RoadData d)
         {
             var sb = new StringBuilder(); sb.Append(d.world).Append(';');

@@ -20,7 +20,7 @@ namespace SimpleRoadMap
         {
             // Acts only when the write succeeded, with no item in hand, by the local player, and
             // once the plugin exists.
-            if (__result && __2 == null && (UnityEngine.Object)__1 == (UnityEngine.Object)Player.m_localPlayer && (UnityEngine.Object)Plugin.Instance != (UnityEngine.Object)null)
+            if (__result && __2 == null && __1 == Player.m_localPlayer && Plugin.Instance != null)
                 Plugin.Instance.ShareAtTable(__instance, true);
         }
     }
@@ -32,7 +32,7 @@ namespace SimpleRoadMap
         {
             // Same guard as writing, except the condition is the final bool argument rather than a
             // return value.
-            if (__3 && __2 == null && (UnityEngine.Object)__1 == (UnityEngine.Object)Player.m_localPlayer && (UnityEngine.Object)Plugin.Instance != (UnityEngine.Object)null)
+            if (__3 && __2 == null && __1 == Player.m_localPlayer && Plugin.Instance != null)
                 Plugin.Instance.ShareAtTable(__instance, false);
         }
     }

@@ -27,7 +27,7 @@ namespace SimpleRoadMap
             HashSet<string> ids = new HashSet<string>();
             foreach (RoadLine line in data.lines)
             {
-                if (line == null || line.points == null || ((line.kind != 0 && line.kind != 1) ||
+                if (line == null || line.points == null || ((line.kind != RoadModel.Dirt && line.kind != RoadModel.Paved) ||
                     (!string.IsNullOrEmpty(line.id) && (line.id.Length > 128 ||
                     !ids.Add(line.id)))))
                     throw new InvalidDataException("Invalid or duplicate road identity.");
@@ -61,7 +61,7 @@ namespace SimpleRoadMap
             foreach (RoadPaint paint in data.paints)
             {
                 if (paint == null || !ValidId(paint.id) || !ValidId(paint.line) ||
-                    !paints.Add(paint.id) || (paint.kind != 0 && paint.kind != 1) ||
+                    !paints.Add(paint.id) || (paint.kind != RoadModel.Dirt && paint.kind != RoadModel.Paved) ||
                     paint.time < 0 || paint.time >= long.MaxValue ||
                     double.IsNaN(paint.from) || double.IsNaN(paint.to) ||
                     double.IsInfinity(paint.from) || double.IsInfinity(paint.to) ||

@@ -11,7 +11,7 @@ namespace SimpleRoadMap
         public double from;
         public double to;
         public long time;
-        public int kind; // 0 pavement, 1 dirt path
+        public int kind; // RoadModel.Dirt or RoadModel.Paved
     }
 
     /// <summary>

@@ -17,8 +17,8 @@ namespace SimpleRoadMap
       if (root["world"] == null || root["world"].Value<long>() != world || root["version"] == null || root["version"].Value<int>() < 1 || root["version"].Value<int>() > 3) throw new InvalidDataException("Unsupported road data or wrong world.");
       RoadData data = root.ToObject<RoadData>(); if (legacy) data.lines = new System.Collections.Generic.List<RoadLine>();
       if (data.lines == null) throw new InvalidDataException("Missing road list.");
-      // Kind must be 0 or 1. Coordinates must be finite and within ±20000.
-      foreach (var line in data.lines) { if (line == null || line.points == null || line.kind != 0 && line.kind != 1) throw new InvalidDataException("Invalid road line."); foreach (var p in line.points) if (p == null || float.IsNaN(p.x) || float.IsNaN(p.z) || float.IsInfinity(p.x) || float.IsInfinity(p.z) || Math.Abs(p.x) > 20000 || Math.Abs(p.z) > 20000) throw new InvalidDataException("Invalid road point."); }
+      // Kind must be Dirt or Paved. Coordinates must be finite and within ±20000.
+      foreach (var line in data.lines) { if (line == null || line.points == null || line.kind != RoadModel.Dirt && line.kind != RoadModel.Paved) throw new InvalidDataException("Invalid road line."); foreach (var p in line.points) if (p == null || float.IsNaN(p.x) || float.IsNaN(p.z) || float.IsInfinity(p.x) || float.IsInfinity(p.z) || Math.Abs(p.x) > 20000 || Math.Abs(p.z) > 20000) throw new InvalidDataException("Invalid road point."); }
       RoadMerge.Validate(data, world);
       data.version = 3;
       return data;

@@ -183,8 +183,8 @@ namespace SimpleRoadMap
             int req = 0; long world = 0L;
             try
             {
-                // Limit is MaxCompressed (1048576) plus 4096 bytes for the header fields.
-                if (packet.GetArray().Length > 1052672) throw new InvalidDataException("Packet too large.");
+                // Room for the largest payload plus 4096 bytes for the header fields.
+                if (packet.GetArray().Length > TableWire.MaxCompressed + 4096) throw new InvalidDataException("Packet too large.");
                 if (packet.ReadInt() != 3) throw new InvalidDataException("Protocol mismatch.");
                 req = packet.ReadInt(); world = packet.ReadLong(); ZDOID table = packet.ReadZDOID(); bool write = packet.ReadBool();
                 if (world != ZNet.instance.GetWorldUID() || !CanUse(sender, table)) throw new InvalidDataException("Wrong world, invalid table or player too far away.");
@@ -223,7 +223,7 @@ namespace SimpleRoadMap
             if (ZNet.instance == null || sender != ServerId() || pending == 0) return;
             try
             {
-                if (packet.GetArray().Length > 1052672) return;
+                if (packet.GetArray().Length > TableWire.MaxCompressed + 4096) return;
                 if (packet.ReadInt() != 3) return;
                 int req = packet.ReadInt(); long world = packet.ReadLong();
                 // Late replies to a timed-out or earlier request have a different id or world and

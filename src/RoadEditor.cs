@@ -457,9 +457,9 @@ namespace SimpleRoadMap
             for (int i = 0; i <= 80; i++)
             {
                 float angle = i * Mathf.PI * 2f / 80f;
-                Vector2 in_ = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-                mesh.AddVert(Center + in_ * (Radius - Thickness * 0.5f), color, Vector2.zero);
-                mesh.AddVert(Center + in_ * (Radius + Thickness * 0.5f), color, Vector2.zero);
+                Vector2 direction = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
+                mesh.AddVert(Center + direction * (Radius - Thickness * 0.5f), color, Vector2.zero);
+                mesh.AddVert(Center + direction * (Radius + Thickness * 0.5f), color, Vector2.zero);
                 if (i == 0)
                 {
                     continue;

@@ -124,11 +124,7 @@ namespace SimpleRoadMap
             RoadData combined = new RoadData { world = target.world };
             Dictionary<string, RoadLine> lines = new Dictionary<string, RoadLine>();
             addedPoints = 0;
-            foreach (RoadLine line in target.lines)
-            {
-                RoadLine copy = Clone(line);
-                combined.lines.Add(copy);
-            }
+            foreach (RoadLine line in target.lines) combined.lines.Add(Clone(line));
             // Ids are filled on the clones, not on target.
             EnsureIds(combined);
             foreach (RoadLine line in combined.lines)

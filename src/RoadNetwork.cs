@@ -256,7 +256,7 @@ namespace SimpleRoadMap
         RoadEraseIndex.Combine(pair.Value);
         foreach (var interval in pair.Value)
         {
-          data.paints.Add(new RoadPaint { id = System.Guid.NewGuid().ToString("N"), line = pair.Key.id, from = interval.from, to = interval.to, kind = kind, time = now });
+          data.paints.Add(new RoadPaint { id = Guid.NewGuid().ToString("N"), line = pair.Key.id, from = interval.from, to = interval.to, kind = kind, time = now });
           changed = true;
         }
       }
